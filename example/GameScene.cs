@@ -77,6 +77,16 @@ public static class GameScene
         // Canvas.
         Transform canvas = new GameObject("Canvas", typeof(RectTransform)).transform;
 
+        // Later siblings draw over earlier ones: the panels show over the white screen.
+        GameObject blackScreen = Ui("BlackScreen", canvas);
+        blackScreen.AddComponent<Image>().color = Color.black;
+        blackScreen.AddComponent<CanvasGroup>();
+
+        GameObject whiteScreen = Ui("WhiteScreen", canvas);
+        whiteScreen.AddComponent<Image>();
+        whiteScreen.AddComponent<CanvasGroup>();
+        whiteScreen.SetActive(false);
+
         GameObject titlePanel = Ui("TitlePanel", canvas);
         GameObject titleText = Text("TitleText", titlePanel.transform, "Dungeon").gameObject;
         titleText.SetActive(false);
@@ -95,15 +105,6 @@ public static class GameScene
         EndRollController endRoll = endingPanel.AddComponent<EndRollController>();
         endRoll.textRectTransform = creditsRect;
         Button endingTitle = ButtonUi("Title", endingPanel.transform, manager.ShowTitle);
-
-        GameObject blackScreen = Ui("BlackScreen", canvas);
-        blackScreen.AddComponent<Image>().color = Color.black;
-        blackScreen.AddComponent<CanvasGroup>();
-
-        GameObject whiteScreen = Ui("WhiteScreen", canvas);
-        whiteScreen.AddComponent<Image>();
-        whiteScreen.AddComponent<CanvasGroup>();
-        whiteScreen.SetActive(false);
 
         TextMeshProUGUI stageTitle = Text("StageTitle", canvas, "");
         TitleFadeEffect stageTitleFade = stageTitle.gameObject.AddComponent<TitleFadeEffect>();
