@@ -60,6 +60,15 @@ public class Game
         return seen;
     }
 
+    public Vector3 Goal => Object.FindFirstObjectByType<GoalTrigger>().transform.position;
+
+    // The debug jump to the last stage, then into its goal.
+    public void ReachFinalGoal()
+    {
+        Run("wait 12", "press p", "type 111", "wait 0.5");
+        Place(Goal);
+    }
+
     // Moves the player as the scripts do when they place it.
     public void Place(Vector3 position)
     {

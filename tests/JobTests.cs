@@ -169,7 +169,7 @@ public class JobTests
     {
         Game game = new Game();
         game.Run("wait 12");
-        game.Place(Object.FindFirstObjectByType<GoalTrigger>().transform.position - new Vector3(1.5f, 0.5f, 0f));
+        game.Place(game.Goal - new Vector3(1.5f, 0.5f, 0f));
         string fading = game.Run("wait 0.5", "look");
         Assert.False(game.Player.enabled);
         Assert.Contains("WhiteScreen, alpha 0.4", fading);
@@ -184,7 +184,7 @@ public class JobTests
     {
         Game game = new Game();
         game.Run("wait 20");
-        game.Place(Object.FindFirstObjectByType<GoalTrigger>().transform.position);
+        game.Place(game.Goal);
         game.Run("wait 2", "click Next");
         Assert.Contains("WhiteScreen, alpha 0.", game.Run("wait 3", "look"));
         Assert.Equal(35, game.Generator.mapWidth);
@@ -198,8 +198,7 @@ public class JobTests
     public void FinalStageShowsTheEndingWithMusicAndCredits()
     {
         Game game = new Game();
-        game.Run("wait 12", "press p", "type 111", "wait 0.5");
-        game.Place(Object.FindFirstObjectByType<GoalTrigger>().transform.position);
+        game.ReachFinalGoal();
         string ending = game.Run("wait 1", "look");
         Assert.Contains("EndingPanel", ending);
         Assert.Contains("WhiteScreen, alpha 0.", ending);
@@ -214,8 +213,7 @@ public class JobTests
     public void TitleGoesBackToTheFirstLaunchWithTheMusicStopped()
     {
         Game game = new Game();
-        game.Run("wait 12", "press p", "type 111", "wait 0.5");
-        game.Place(Object.FindFirstObjectByType<GoalTrigger>().transform.position);
+        game.ReachFinalGoal();
         game.Run("wait 6");
         string title = game.Run("click Title", "wait 0.5", "look");
         Assert.Contains("Stop: Ending", title);
@@ -237,7 +235,7 @@ public class JobTests
         Assert.Contains("\"Stage 2\"", game.Run("press p", "type 2", "wait 3", "look"));
         Assert.Equal(35, Game.Grid(game.Run("press m", "look")).Count);
         game.Run("press m", "press p", "type 111", "wait 0.5");
-        Vector3 goal = Object.FindFirstObjectByType<GoalTrigger>().transform.position;
+        Vector3 goal = game.Goal;
         Assert.Equal(goal.x - 6f, game.PlayerAt.position.x, 3);
         Assert.Equal(goal.z, game.PlayerAt.position.z, 3);
         Assert.True(goal.x > 100f);

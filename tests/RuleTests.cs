@@ -97,7 +97,7 @@ public class ControlRules
     {
         Game game = new Game();
         game.Run("wait 12");
-        Vector3 goal = Object.FindFirstObjectByType<GoalTrigger>().transform.position;
+        Vector3 goal = game.Goal;
         game.Place(goal);
         game.Run("wait 2");
         game.Place(goal - new Vector3(9f, 0f, 0f));

@@ -22,8 +22,6 @@ namespace UnityEngine.InputSystem
     public class Vector2Control : InputControl
     {
         internal Vector2 m_Value;
-
-        public Vector2 ReadValue() => m_Value;
     }
 
     public abstract class InputDevice
@@ -131,12 +129,9 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = InputActionType.Value)
         {
             this.name = name;
-            this.type = type;
         }
 
         public string name { get; }
-        public InputActionType type { get; }
-        public bool enabled => m_Enabled;
 
         public void Enable() => m_Enabled = true;
         public void Disable() => m_Enabled = false;

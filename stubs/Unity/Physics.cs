@@ -100,15 +100,13 @@ namespace UnityEngine
 
     public class ControllerColliderHit
     {
-        internal ControllerColliderHit(CharacterController controller, Collider collider, Vector3 point, Vector3 moveDirection)
+        internal ControllerColliderHit(Collider collider, Vector3 point, Vector3 moveDirection)
         {
-            this.controller = controller;
             this.collider = collider;
             this.point = point;
             this.moveDirection = moveDirection;
         }
 
-        public CharacterController controller { get; }
         public Collider collider { get; }
         public Vector3 point { get; }
         public Vector3 moveDirection { get; }
@@ -116,14 +114,12 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        internal Vector3 m_Force, m_Impulse;
+        internal Vector3 m_Force, m_Impulse, m_Velocity;
 
-        public float mass = 1f;
         public float linearDamping;
         public float angularDamping = 0.05f;
         public bool isKinematic;
         public Vector3 centerOfMass;
-        public Vector3 linearVelocity;
 
         // Only the linear part acts: boxes here don't turn.
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
@@ -136,13 +132,11 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
-        public Collider collider { get; internal set; }
     }
 
     public static class Physics
     {
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        static readonly Vector3 s_Gravity = new Vector3(0f, -9.81f, 0f);
         internal static readonly List<(Collider mover, Collider trigger)> s_Pairs = new List<(Collider, Collider)>();
 
         public static void SyncTransforms() { }
@@ -167,7 +161,7 @@ namespace UnityEngine
                 if (b.Contains(origin) || !Enter(origin, d, b, out float t) || t > best) continue;
                 best = t;
                 found = true;
-                hitInfo = new RaycastHit { point = origin + d * t, distance = t, collider = c };
+                hitInfo = new RaycastHit { point = origin + d * t };
             }
             return found;
         }
@@ -217,11 +211,11 @@ namespace UnityEngine
                     Box b = c.Box;
                     if (!next.Overlaps(b) || b.max.y <= box.min.y + stepOffset) continue;
                     blocked = true;
-                    if (self is CharacterController controller && c.attachedRigidbody != null)
+                    if (self is CharacterController && c.attachedRigidbody != null)
                     {
                         Vector3 middle = (box.min + box.max) * 0.5f;
                         EngineHost.SendToObject(self.gameObject, "OnControllerColliderHit",
-                            new ControllerColliderHit(controller, c, b.Closest(middle), flat));
+                            new ControllerColliderHit(c, b.Closest(middle), flat));
                     }
                 }
                 if (blocked) continue;
@@ -248,7 +242,8 @@ namespace UnityEngine
             foreach (Rigidbody body in EngineHost.s_Bodies.ToArray())
             {
                 if (body.isKinematic || body.m_Destroyed || !EngineHost.Live(body.gameObject) || !body.gameObject.activeInHierarchy) continue;
-                Vector3 v = body.linearVelocity + (gravity + body.m_Force / body.mass) * dt + body.m_Impulse / body.mass;
+                // Bodies weigh 1, Unity's default mass.
+                Vector3 v = body.m_Velocity + (s_Gravity + body.m_Force) * dt + body.m_Impulse;
                 body.m_Force = body.m_Impulse = Vector3.zero;
                 v = v * (1f / (1f + body.linearDamping * dt));
                 Vector3 motion = v * dt;
@@ -260,7 +255,7 @@ namespace UnityEngine
                 if (moved.x != motion.x) v.x = 0f;
                 if (moved.z != motion.z) v.z = 0f;
                 if (grounded && v.y < 0f) v.y = 0f;
-                body.linearVelocity = v;
+                body.m_Velocity = v;
             }
             UpdateTriggers();
         }

@@ -39,9 +39,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
-
-        public EventSystem currentInputModule { get; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public interface IEventSystemHandler { }
