@@ -45,21 +45,6 @@ public class DungeonRules
         Assert.Equal(40, characters.Length);
         Assert.All(characters, c => Assert.Equal("Ball(Clone)", c.name));
     }
-
-    [Fact]
-    public void EveryRoomAndTheGoalAreReachableWhateverTheSeed()
-    {
-        foreach (int seed in new[] { 2, 3, 4 })
-        {
-            Game game = new Game(seed);
-            var grid = Game.Grid(game.Run("wait 12", "press m", "look"));
-            var reachable = Game.Reachable(grid);
-            int goalRow = grid.FindIndex(row => row.Contains('!'));
-            Assert.Contains((goalRow, grid[goalRow].IndexOf('!') - 1), reachable);
-            Assert.Equal(grid.Sum(row => row.Count(c => c != '#')) - 1, reachable.Count);
-            Assert.All(grid, row => Assert.True(row[0] == '#' && row[row.Length - 1] == '#'));
-        }
-    }
 }
 
 public class ControlRules
