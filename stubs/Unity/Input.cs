@@ -126,13 +126,6 @@ namespace UnityEngine.InputSystem
         readonly List<Dictionary<string, string>> m_Bindings = new List<Dictionary<string, string>>();
         bool m_Enabled;
 
-        public InputAction(string name = null, InputActionType type = InputActionType.Value)
-        {
-            this.name = name;
-        }
-
-        public string name { get; }
-
         public void Enable() => m_Enabled = true;
         public void Disable() => m_Enabled = false;
 
@@ -213,13 +206,12 @@ namespace UnityEngine.InputSystem
     {
         readonly List<InputAction> m_Actions = new List<InputAction>();
 
-        public InputActionMap(string name) { this.name = name; }
+        public InputActionMap(string name) { }
 
-        public string name { get; }
-
+        // Actions here read the same way whatever their type.
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value)
         {
-            InputAction action = new InputAction(name, type);
+            InputAction action = new InputAction();
             m_Actions.Add(action);
             return action;
         }
