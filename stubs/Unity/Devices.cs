@@ -60,10 +60,9 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        static readonly Dictionary<string, float> s_Globals = new Dictionary<string, float>();
-
         public static Shader Find(string name) => new Shader { name = name };
-        public static void SetGlobalFloat(string name, float value) => s_Globals[name] = value;
+        // Nothing here renders with it.
+        public static void SetGlobalFloat(string name, float value) { }
     }
 
     public class Material : Object

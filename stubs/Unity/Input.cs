@@ -7,7 +7,7 @@ namespace UnityEngine.InputSystem
 {
     public class InputControl
     {
-        public string name { get; internal set; }
+        internal string name { get; set; }
         public InputDevice device { get; internal set; }
     }
 
@@ -89,7 +89,7 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; internal set; }
 
         public ButtonControl leftButton => Control<ButtonControl>("leftButton");
-        public Vector2Control delta => Control<Vector2Control>("delta");
+        internal Vector2Control delta => Control<Vector2Control>("delta");
 
         internal override void Apply(ICollection<string> held, Vector2 mouseDelta)
         {

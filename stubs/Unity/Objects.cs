@@ -120,7 +120,7 @@ namespace UnityEngine
             EngineHost.Track(component);
         }
 
-        public Component GetComponent(Type type) => m_Components.FirstOrDefault(type.IsInstanceOfType);
+        internal Component GetComponent(Type type) => m_Components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => m_Components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => m_Components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
