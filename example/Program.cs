@@ -50,10 +50,10 @@ public static class Commands
                 break;
             case "click":
                 if (words.Length == 1) Run("press mouse/leftButton");
-                else UiEvent(Active<Button>(words[1]), button => button.onClick.Invoke());
+                else UiEvent(Active<Button>(words[1]), button => Press(button).onClick.Invoke());
                 break;
             case "slide":
-                UiEvent(Active<Slider>(words[1]), slider => slider.value = Number(words[2]));
+                UiEvent(Active<Slider>(words[1]), slider => Press(slider).value = Number(words[2]));
                 break;
             case "type":
                 string text = line.Trim().Substring(4).Trim();
@@ -88,6 +88,13 @@ public static class Commands
         if (control == null) return;
         EngineHost.SetInput(None, Vector2.zero);
         EngineHost.Step(() => act(control));
+    }
+
+    // A pointer press selects its control before the click or the drag acts, as in uGUI.
+    static T Press<T>(T control) where T : Component
+    {
+        EventSystem.current.SetSelectedGameObject(control.gameObject);
+        return control;
     }
 
     static T Active<T>(string name) where T : Component =>

@@ -1,7 +1,6 @@
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -288,7 +287,7 @@ public class JobTests
         MenuController menu = Object.FindFirstObjectByType<MenuController>();
         Image volume = menu.volumeSlider.GetComponent<Image>(), quality = menu.qualitySlider.GetComponent<Image>();
         Assert.Equal(Color.gray, volume.color);
-        EventSystem.current.SetSelectedGameObject(quality.gameObject);
+        game.Run("slide Quality 0");
         Assert.Equal((Color.white, 1f), (volume.color, volume.transform.localScale.x));
         Assert.Equal((Color.gray, 1.15f), (quality.color, quality.transform.localScale.x));
         game.Run("press escape");
