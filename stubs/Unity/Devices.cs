@@ -7,8 +7,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None, Hard }
 
     public class Camera : Behaviour
     {

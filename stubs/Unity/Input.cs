@@ -118,7 +118,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public class InputAction
     {
