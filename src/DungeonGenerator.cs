@@ -118,8 +118,8 @@ public class DungeonGenerator : MonoBehaviour
              }
              // Everything below assumes that map, rooms and goalDir hold the last successful
              // attempt.
-             SetupStartAndGoal();
                  InstantiateDungeonStructures();
+             SetupStartAndGoal();
                  CreateGlobalWater();
                  
                  SpawnCharactersInRooms(); 
@@ -913,7 +913,8 @@ public class DungeonGenerator : MonoBehaviour
     private void ConfigureWaterVolume(GameObject waterInstance) {
         BoxCollider col = waterInstance.GetComponent<BoxCollider>();
         if (col != null) {
-            col.size = new Vector3(mapWidth * 3f, 1.5f, mapDepth * 3f);
+            // The transform already carries the map size, so the box spans one unit of it.
+            col.size = new Vector3(1f, 1.5f, 1f);
             col.center = new Vector3(0f, -0.75f, 0f);
             col.isTrigger = true;
         }

@@ -255,6 +255,8 @@ public class GameManager : MonoBehaviour
             if (titlePanel != null) titlePanel.SetActive(false);
             if (clearPanel != null) clearPanel.SetActive(false);
             if (endingPanel != null) endingPanel.SetActive(false);
+            // A stage jump can cut the first launch short, before its black fade is done.
+            if (blackScreenPanel != null) blackScreenPanel.SetActive(false);
         }
 
         // 1. 生成中はプレイヤーを強制的に固定

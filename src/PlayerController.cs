@@ -348,7 +348,9 @@ public class PlayerController : MonoBehaviour
         // 小さな入力や後退入力では向きを変えない（微振動を抑制）
         if (moveDirection.magnitude > 0.01f && currentMoveInput.y > -0.1f)
         {
-            Quaternion targetRotation = Quaternion.LookRotation(moveDirection);
+            // The target is the facing itself, not the move direction built from it, so sideways
+            // input strafes and only looking turns the player.
+            Quaternion targetRotation = Quaternion.LookRotation(camForward);
             float inputMagnitude = currentMoveInput.magnitude;
             float dynamicRotationSpeed = rotationSpeed * inputMagnitude;
             transform.rotation = Quaternion.Slerp(transform.rotation, targetRotation, dynamicRotationSpeed * Time.deltaTime);

@@ -94,6 +94,10 @@ public class JobTests
         Assert.True(view.localPosition.y < 0.6f);
         game.Run("wait 1");
         Assert.True(view.localPosition.y > 1.4f);
+        float x = game.PlayerAt.position.x;
+        game.Run("hold d 1");
+        Assert.True(game.PlayerAt.forward.z > 0.99f);
+        Assert.True(game.PlayerAt.position.x - x > 2f);
     }
 
     [Fact]
