@@ -719,7 +719,7 @@ public class DungeonGenerator : MonoBehaviour
             for (int z = 0; z < mapDepth; z++)
             {
                 // One cell is GRID (3) world units. Cell (x, z) has its centre at (x*3, z*3).
-                Vector3 pos = new Vector3(x * 3, 0, z * 3);
+                Vector3 pos = new Vector3(x * GRID, 0, z * GRID);
                 GameObject obj = null;
 
                 switch (map[x, z])
@@ -748,17 +748,17 @@ public class DungeonGenerator : MonoBehaviour
 
                        // 判定エリアを forward 方向に半マス (1.5m) ずらし、発光壁の手前に置く
                        GameObject triggerArea = new GameObject("GoalTriggerArea");
-                       triggerArea.transform.position = pos + new Vector3(fwd.x * 3f * 0.5f, 0.5f, fwd.z * 3f * 0.5f);
+                       triggerArea.transform.position = pos + new Vector3(fwd.x * GRID * 0.5f, 0.5f, fwd.z * GRID * 0.5f);
                        triggerArea.transform.SetParent(mazeParent.transform);
 
                        BoxCollider triggerBox = triggerArea.AddComponent<BoxCollider>();
                        // 1マス分 (3m × 2m × 3m) の判定箱
-                       triggerBox.size = new Vector3(3f, 2f, 3f); 
+                       triggerBox.size = new Vector3(GRID, 2f, GRID); 
                        triggerBox.isTrigger = true;
                        triggerArea.AddComponent<GoalTrigger>();
 
                        // 発光壁はゴールマスの1マス先に設置する
-                       Vector3 wallPos = pos + new Vector3(fwd.x * 3f, 1.5f, fwd.z * 3f);
+                       Vector3 wallPos = pos + new Vector3(fwd.x * GRID, 1.5f, fwd.z * GRID);
                        GameObject wall = Instantiate(wallPrefab, wallPos, Quaternion.identity);
                        wall.transform.SetParent(mazeParent.transform);
 
@@ -775,7 +775,7 @@ public class DungeonGenerator : MonoBehaviour
                        }
 
                        GameObject lightObj = new GameObject("GoalLight");
-                       lightObj.transform.position = pos + new Vector3(fwd.x * 3f * 0.5f, 1.5f, fwd.z * 3f * 0.5f);
+                       lightObj.transform.position = pos + new Vector3(fwd.x * GRID * 0.5f, 1.5f, fwd.z * GRID * 0.5f);
                        lightObj.transform.SetParent(mazeParent.transform);
 
                        Light spotLight = lightObj.AddComponent<Light>();
@@ -808,12 +808,12 @@ public class DungeonGenerator : MonoBehaviour
         if (masterWaterPrefab == null) return;
         GameObject water = Instantiate(masterWaterPrefab);
         water.name = "Global_Master_Water";
-        float fW = mapWidth * 3f;
-        float fD = mapDepth * 3f;
+        float fW = mapWidth * GRID;
+        float fD = mapDepth * GRID;
         // Cell centres run from 0 to (n-1)*3, so their midpoint is (n*3 - 3)/2. Example: width 50
         // gives 73.5, halfway between 0 and 147. The ceiling, the probe and the map camera centre
         // on the same point.
-        water.transform.position = new Vector3((fW - 3f) / 2f, -0.2f, (fD - 3f) / 2f);
+        water.transform.position = new Vector3((fW - GRID) / 2f, -0.2f, (fD - GRID) / 2f);
         water.transform.localScale = new Vector3(fW, 1f, fD);
         // Shaders read the water height through this global value, so it has to match the plane's
         // position.
@@ -831,7 +831,7 @@ public class DungeonGenerator : MonoBehaviour
             if (tx < 0 || tx >= mapWidth || tz < 0 || tz >= mapDepth || map[tx, tz] != 1) continue;
             if (UnityEngine.Random.value >= lampProbability) continue;
             
-            Vector3 offset = new Vector3(x * 3, 2f, z * 3);
+            Vector3 offset = new Vector3(x * GRID, 2f, z * GRID);
             // The lamp moves half a cell toward the floor it faces, onto that face of the wall.
             // Each entry in rots matches the direction at the same index.
             offset.x += checkDx[i] * 1.5f; offset.z += checkDz[i] * 1.5f;
@@ -853,11 +853,11 @@ public class DungeonGenerator : MonoBehaviour
     private void CreateCeiling() {
         ceilingObj = GameObject.CreatePrimitive(PrimitiveType.Cube);
         ceilingObj.name = "Global_Ceiling_Plate";
-        float fW = mapWidth * 3f;
-        float fD = mapDepth * 3f;
+        float fW = mapWidth * GRID;
+        float fD = mapDepth * GRID;
         ceilingObj.transform.localScale = new Vector3(fW, 0.1f, fD);
         // The ceiling sits at y=3, the top of a cell. It borrows the floor prefab's material.
-        ceilingObj.transform.position = new Vector3((fW - 3f) / 2f, 3f, (fD - 3f) / 2f);
+        ceilingObj.transform.position = new Vector3((fW - GRID) / 2f, 3f, (fD - GRID) / 2f);
         Renderer floorRend = floorPrefab.GetComponentInChildren<Renderer>();
         Renderer ceilingRend = ceilingObj.GetComponent<Renderer>();
         if (floorRend != null && ceilingRend != null) ceilingRend.sharedMaterial = floorRend.sharedMaterial;
@@ -865,9 +865,9 @@ public class DungeonGenerator : MonoBehaviour
 
     private void FitPlanarReflection() {
         if (planarProbe == null) return;
-        float fW = mapWidth * 3f;
-        float fD = mapDepth * 3f;
-        planarProbe.transform.position = new Vector3((fW - 3f) / 2f, -0.2f, (fD - 3f) / 2f);
+        float fW = mapWidth * GRID;
+        float fD = mapDepth * GRID;
+        planarProbe.transform.position = new Vector3((fW - GRID) / 2f, -0.2f, (fD - GRID) / 2f);
         PlanarReflectionProbe probe = planarProbe.GetComponent<PlanarReflectionProbe>();
         if (probe != null) {
             // The influence box extends 10 units beyond the map on each horizontal axis, which is
@@ -881,10 +881,10 @@ public class DungeonGenerator : MonoBehaviour
         GameObject camObj = new GameObject("Map_Overview_Camera");
         mapCamera = camObj.AddComponent<Camera>();
         mapCamera.orthographic = true;
-        float mapW = mapWidth * 3f;
-        float mapD = mapDepth * 3f;
+        float mapW = mapWidth * GRID;
+        float mapD = mapDepth * GRID;
         // The camera looks straight down from y=100 above the map centre.
-        camObj.transform.position = new Vector3((mapW - 3f) / 2f, 100f, (mapD - 3f) / 2f);
+        camObj.transform.position = new Vector3((mapW - GRID) / 2f, 100f, (mapD - GRID) / 2f);
         camObj.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
         camObj.AddComponent<HDAdditionalCameraData>();
     }
@@ -930,7 +930,7 @@ public class DungeonGenerator : MonoBehaviour
             if (cc != null) cc.enabled = false;
             
             // The player starts at the room's corner cell (x, z), not at CenterX/CenterZ.
-            Vector3 startPosition = new Vector3(startRoom.x * 3f, 0.5f, startRoom.z * 3f);
+            Vector3 startPosition = new Vector3(startRoom.x * GRID, 0.5f, startRoom.z * GRID);
             
             // 床の高さに合わせて置く
             Physics.SyncTransforms();
@@ -986,8 +986,8 @@ public class DungeonGenerator : MonoBehaviour
     private void CreateStartMapIcon() {
         if (rooms == null || rooms.Count == 0) return;
         DungeonGenerator.Room startRoom = rooms[0];
-        float wx = startRoom.x * 3f;
-        float wz = startRoom.z * 3f;
+        float wx = startRoom.x * GRID;
+        float wz = startRoom.z * GRID;
 
         startIconObj = new GameObject("Start_Map_Icon");
         startIconObj.transform.position = new Vector3(wx, 4f, wz);
@@ -1109,7 +1109,7 @@ public class DungeonGenerator : MonoBehaviour
                 int randomX = UnityEngine.Random.Range(room.x, room.x + room.w);
                 int randomZ = UnityEngine.Random.Range(room.z, room.z + room.d);
 
-                Vector3 spawnPos = new Vector3(randomX * 3f, 0.5f, randomZ * 3f);
+                Vector3 spawnPos = new Vector3(randomX * GRID, 0.5f, randomZ * GRID);
                 Quaternion randomRot = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
 
                 Instantiate(prefabToSpawn, spawnPos, randomRot).transform.SetParent(charactersParent.transform);
@@ -1122,7 +1122,7 @@ public class DungeonGenerator : MonoBehaviour
         float lampProb = 0.20f;
         // Each pool cell rolls a fixed 20% on its own, separate from lampProbability.
         if (UnityEngine.Random.value < lampProb) {
-            Vector3 lampPos = new Vector3(px * 3, 2.99f, pz * 3);
+            Vector3 lampPos = new Vector3(px * GRID, 2.99f, pz * GRID);
             GameObject lampLightObj = new GameObject("PoolLight");
             lampLightObj.transform.position = lampPos;
             lampLightObj.transform.SetParent(parent);
@@ -1137,8 +1137,8 @@ public class DungeonGenerator : MonoBehaviour
     private void SpawnCeilingLight(Vector3 lampPos, Transform parent)
     {
         // グリッドにスナップした天井位置
-        float roundedX = Mathf.Round(lampPos.x / 3f) * 3f;
-        float roundedZ = Mathf.Round(lampPos.z / 3f) * 3f;
+        float roundedX = Mathf.Round(lampPos.x / GRID) * GRID;
+        float roundedZ = Mathf.Round(lampPos.z / GRID) * GRID;
         Vector3 gridSnapPos = new Vector3(roundedX, 2.95f, roundedZ);
 
        // ClearDungeon removes objects with this name, so the name has to stay.
@@ -1179,8 +1179,8 @@ public class DungeonGenerator : MonoBehaviour
     private void AdjustMapCameraSize() {
         if (mapCamera == null) return;
         float margin = 12f;
-        float totalWWithMargin = mapWidth * 3f + margin;
-        float totalDWithMargin = mapDepth * 3f + margin;
+        float totalWWithMargin = mapWidth * GRID + margin;
+        float totalDWithMargin = mapDepth * GRID + margin;
         float screenAspect = (float)Screen.width / (float)Screen.height;
         float mapAspect = totalWWithMargin / totalDWithMargin;
 
