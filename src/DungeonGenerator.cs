@@ -145,8 +145,8 @@ public class DungeonGenerator : MonoBehaviour
         if (GameObject.Find("Map_Overview_Camera")) Destroy(GameObject.Find("Map_Overview_Camera"));   
         if (mapIconObj != null) Destroy(mapIconObj); 
         if (startIconObj != null) Destroy(startIconObj); 
-        GameObject[] lights = GameObject.FindObjectsByType<GameObject>(FindObjectsSortMode.None);
-        foreach(GameObject g in lights) { if (g.name == "Ceiling_Light_Source") Destroy(g); }
+        GameObject[] allObjects = GameObject.FindObjectsByType<GameObject>(FindObjectsSortMode.None);
+        foreach(GameObject g in allObjects) { if (g.name == "Ceiling_Light_Source") Destroy(g); }
     }
 
     void Update()
@@ -204,10 +204,10 @@ public class DungeonGenerator : MonoBehaviour
             newRoom.w = UnityEngine.Random.Range(minRoomSize, maxRoomSize + 1);
             newRoom.d = UnityEngine.Random.Range(minRoomSize, maxRoomSize + 1);
 
-            // Sizes are forced odd, and line 240 forces positions odd, so both room edges land on
-            // odd cells. That matches the maze lattice in GrowMaze, which carves odd cells and
-            // opens the even cells between them. Example: w=6 becomes 7, so a room at x=1 covers
-            // cells 1..7.
+            // Sizes are forced odd, and the rounding below forces positions odd, so both room edges
+            // land on odd cells. That matches the maze lattice in GrowMaze, which carves odd cells
+            // and opens the even cells between them. Example: w=6 becomes 7, so a room at x=1
+            // covers cells 1..7.
             if (newRoom.w % 2 == 0) newRoom.w++;
             if (newRoom.d % 2 == 0) newRoom.d++;
 
@@ -552,7 +552,7 @@ public class DungeonGenerator : MonoBehaviour
         // Rooms[1] is read below, so at least two rooms are needed.
         if (rooms.Count < 2) return false;
 
-        DungeonGenerator.Room start = rooms[0];
+        Room start = rooms[0];
         int sx = start.CenterX, sz = start.CenterZ;
         
         int[,] dist = ComputeDistances(sx, sz);
@@ -574,7 +574,7 @@ public class DungeonGenerator : MonoBehaviour
         
         foreach (int idx in remaining)
         {
-            DungeonGenerator.Room cand = rooms[idx];
+            Room cand = rooms[idx];
             // くねくね度が minWindiness に満たない部屋は候補から外す
             int mh = Mathf.Abs(cand.CenterX - sx) + Mathf.Abs(cand.CenterZ - sz);
             int d = dist[cand.CenterX, cand.CenterZ];
@@ -587,7 +587,7 @@ public class DungeonGenerator : MonoBehaviour
     }
 
     // 部屋 r の外壁のどこかにゴールを置く. スタートから見て奥の壁から順に試す.
-    private bool TryPlaceGoal(DungeonGenerator.Room r, int sx, int sz)
+    private bool TryPlaceGoal(Room r, int sx, int sz)
     {
         int goalX = r.CenterX, goalZ = r.CenterZ;
         
@@ -744,7 +744,7 @@ public class DungeonGenerator : MonoBehaviour
 
                        // The trigger sits half a cell outward, the light also half a cell outward,
                        // and the glow wall one full cell outward, in the sealed cell.
-                       Vector3 fwd = new Vector3((float)goalDir.x, 0, (float)goalDir.y);
+                       Vector3 fwd = new Vector3(goalDir.x, 0, goalDir.y);
 
                        // 判定エリアを forward 方向に半マス (1.5m) ずらし、発光壁の手前に置く
                        GameObject triggerArea = new GameObject("GoalTriggerArea");
@@ -922,7 +922,7 @@ public class DungeonGenerator : MonoBehaviour
 
     private void SetupStartAndGoal() {
         if (rooms.Count < 2) return;
-        DungeonGenerator.Room startRoom = rooms[0];
+        Room startRoom = rooms[0];
         if (playerObj != null) {
             CharacterController cc = playerObj.GetComponent<CharacterController>();
             // The CharacterController is disabled while the transform is set directly and enabled
@@ -985,7 +985,7 @@ public class DungeonGenerator : MonoBehaviour
     // スタート部屋を示す金色の星形アイコン
     private void CreateStartMapIcon() {
         if (rooms == null || rooms.Count == 0) return;
-        DungeonGenerator.Room startRoom = rooms[0];
+        Room startRoom = rooms[0];
         float wx = startRoom.x * GRID;
         float wz = startRoom.z * GRID;
 
@@ -1044,37 +1044,37 @@ public class DungeonGenerator : MonoBehaviour
         if (rooms == null || rooms.Count == 0) return;
 
         // スタート部屋には置かない
-        DungeonGenerator.Room startRoom = rooms[0];
+        Room startRoom = rooms[0];
         // The start room is excluded by matching its corner position. No two rooms can share a
         // corner, because they are not allowed to overlap.
-        List<DungeonGenerator.Room> spawnableRooms = rooms
+        List<Room> spawnableRooms = rooms
             .Where(r => r.x != startRoom.x || r.z != startRoom.z)
             .ToList();
         
         if (spawnableRooms.Count == 0) return;
 
-        int roomCount = spawnableRooms.Count;
+        int spawnableRoomCount = spawnableRooms.Count;
         int totalCharactersToSpawn = currentTotalCharacters;
         // 各部屋に最低1体は置けるよう、総数を部屋数以上にする
-        if (totalCharactersToSpawn < roomCount) totalCharactersToSpawn = roomCount;
+        if (totalCharactersToSpawn < spawnableRoomCount) totalCharactersToSpawn = spawnableRoomCount;
 
-        int[] spawnCounts = new int[roomCount];
+        int[] spawnCounts = new int[spawnableRoomCount];
         // まず全部屋に1体ずつ
-        for (int i = 0; i < roomCount; i++) spawnCounts[i] = 1;
+        for (int i = 0; i < spawnableRoomCount; i++) spawnCounts[i] = 1;
 
         // 残りはランダムな部屋に振り分ける
-        int rem = totalCharactersToSpawn - roomCount;
+        int rem = totalCharactersToSpawn - spawnableRoomCount;
         for (int i = 0; i < rem; i++)
         {
-            int rIdx = UnityEngine.Random.Range(0, roomCount);
+            int rIdx = UnityEngine.Random.Range(0, spawnableRoomCount);
             spawnCounts[rIdx]++;
         }
 
         GameObject charactersParent = new GameObject("Dungeon_Characters");
 
-        for (int i = 0; i < roomCount; i++)
+        for (int i = 0; i < spawnableRoomCount; i++)
         {
-            DungeonGenerator.Room room = spawnableRooms[i];
+            Room room = spawnableRooms[i];
             int charactersInThisRoom = spawnCounts[i];
 
             for (int k = 0; k < charactersInThisRoom; k++)
@@ -1181,7 +1181,7 @@ public class DungeonGenerator : MonoBehaviour
         float margin = 12f;
         float totalWWithMargin = mapWidth * GRID + margin;
         float totalDWithMargin = mapDepth * GRID + margin;
-        float screenAspect = (float)Screen.width / (float)Screen.height;
+        float screenAspect = (float)Screen.width / Screen.height;
         float mapAspect = totalWWithMargin / totalDWithMargin;
 
        // 画面の縦横比に合わせて mapCamera.orthographicSize を決定する.
