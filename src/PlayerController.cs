@@ -76,7 +76,7 @@ public class PlayerController : MonoBehaviour
     private Quaternion targetRotationVelocity;
 
     private bool lastLookWasMouse;
-    // エスケープでメニューを閉じた瞬間のジャンプキー押し戻し（対策B）
+    // エスケープでメニューを閉じた瞬間のジャンプキー押し戻し
     private bool suppressJumpUntilRelease;
 
     private InputSystem_Actions controls;
@@ -308,7 +308,7 @@ public class PlayerController : MonoBehaviour
 
     void MovePlayer()
     {
-        // ★ 対策B：エスケープでメニューを閉じた直後、押しっぱなしのジャンプキーを
+        // ★ エスケープでメニューを閉じた直後、押しっぱなしのジャンプキーを
         //   キーリリースを確認するまで無視する（1回目のジャンプ閉じを防ぐ）
         if (suppressJumpUntilRelease)
         {
@@ -340,17 +340,17 @@ public class PlayerController : MonoBehaviour
         }
 
         // プレイヤーの向きを基準に移動入力を作る
-        Vector3 camForward = transform.forward;
-        Vector3 camRight = transform.right;
+        Vector3 playerForward = transform.forward;
+        Vector3 playerRight = transform.right;
         // Smoothed input can slightly exceed length 1 on diagonals; it is not normalised.
-        Vector3 moveDirection = (camForward * currentMoveInput.y + camRight * currentMoveInput.x);
+        Vector3 moveDirection = (playerForward * currentMoveInput.y + playerRight * currentMoveInput.x);
 
         // 小さな入力や後退入力では向きを変えない（微振動を抑制）
         if (moveDirection.magnitude > 0.01f && currentMoveInput.y > -0.1f)
         {
             // The target is the facing itself, not the move direction built from it, so sideways
             // input strafes and only looking turns the player.
-            Quaternion targetRotation = Quaternion.LookRotation(camForward);
+            Quaternion targetRotation = Quaternion.LookRotation(playerForward);
             float inputMagnitude = currentMoveInput.magnitude;
             float dynamicRotationSpeed = rotationSpeed * inputMagnitude;
             transform.rotation = Quaternion.Slerp(transform.rotation, targetRotation, dynamicRotationSpeed * Time.deltaTime);
@@ -379,7 +379,7 @@ public class PlayerController : MonoBehaviour
                 verticalVelocity = -2f;
 
             // ジャンプ判定
-            // ★ 対策B：キーリリース確認までのジャンプは無視
+            // ★ キーリリース確認までのジャンプは無視
             if (controls.Player.Jump.triggered && !isCrouching && !suppressJumpUntilRelease)
             {
                 float effectiveJumpHeight = inWater ? jumpHeight * waterJumpMultiplier : jumpHeight;
