@@ -49,9 +49,9 @@ public class BuoyancyObject : MonoBehaviour
         if (waterSurface == null) return;
 
         // heightOffsetを適用した浮力計算
-        float depth = transform.position.y - heightOffset;
+        float objectY = transform.position.y - heightOffset;
         // Example: water at y=2, object at y=1.5, offset 0 gives 0.5, so force = 15 × 0.5 = 7.5.
-        float submergedDepth = waterSurface.position.y - depth;
+        float submergedDepth = waterSurface.position.y - objectY;
 
         if (submergedDepth > 0f)
         {
